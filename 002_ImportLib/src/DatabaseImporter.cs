@@ -259,7 +259,7 @@ namespace ImportLib
                 {
                     i.InventoryID = 0;
                     i.StorageGroupID = 0;
-                    i.StorageGroupID = 0;
+                    i.LocationID = 0;
                     i.OwnerID = 0;
                     if (InventoryItem.FindByBarcode(i.Barcode, this.m_db) == null)
                     {
