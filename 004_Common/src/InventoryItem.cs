@@ -8,7 +8,9 @@ namespace Common
 {
     /// <summary>
     /// One container of a chemical. The item keeps both the names the grids show and the ids the
-    /// reports join by; its hazard flags are stored together in Flags, one character each.
+    /// reports join by; its hazard flags are stored together in Flags, one character each. The
+    /// names are stored as LocationName and OwnerName, so that no column hides the aliases
+    /// Location and Owner that the reports filter on.
     /// </summary>
     public class InventoryItem
     {
@@ -122,9 +124,9 @@ namespace Common
 
             this.InventoryID = number("InventoryID");
             this.Barcode = text("Barcode");
-            this.Location = text("Location");
+            this.Location = text("LocationName");
             this.LocationID = number("LocationID");
-            this.Owner = text("Owner");
+            this.Owner = text("OwnerName");
             this.OwnerID = number("OwnerID");
             this.StorageGroupName = text("StorageGroupName");
             this.StorageGroupID = number("StorageGroupID");
@@ -214,8 +216,8 @@ namespace Common
         public UpdateResult UpdateDatabase(CIMSDB db)
         {
             RebuildFlagString();
-            var fields = CIMSDB.Parameters("Barcode", this.Barcode, "Location", this.Location, "LocationID", this.LocationID,
-                "Owner", this.Owner, "OwnerID", this.OwnerID, "StorageGroupName", this.StorageGroupName, "StorageGroupID", this.StorageGroupID,
+            var fields = CIMSDB.Parameters("Barcode", this.Barcode, "LocationName", this.Location, "LocationID", this.LocationID,
+                "OwnerName", this.Owner, "OwnerID", this.OwnerID, "StorageGroupName", this.StorageGroupName, "StorageGroupID", this.StorageGroupID,
                 "DateIn", this.DateIn, "ExpirationDate", this.ExpirationDate, "ChemicalName", this.ChemicalName, "CASNumber", this.CASNumber,
                 "ContainerSize", this.ContainerSize, "RemainingQuantity", this.RemainingQuantity, "Units", this.Units, "State", this.State,
                 "MSDS", this.MSDS, "Notes", this.Notes, "Flags", this.Flags, "InventoryStatus", this.InventoryStatus,

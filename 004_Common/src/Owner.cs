@@ -34,7 +34,7 @@ namespace Common
         /// </summary>
         public UpdateResult Update(CIMSDB db)
         {
-            var result = db.Rename("Owners", "OwnerID", this.OwnerID, this.Name, "OwnerID", "Owner");
+            var result = db.Rename("Owners", "OwnerID", this.OwnerID, this.Name, "OwnerID", "OwnerName");
             this.IsModified = result.ErrorMessage != null;
             return result;
         }

@@ -24,7 +24,7 @@ namespace Common
         protected override string Table { get { return "StorageLocations"; } }
         protected override string IdColumn { get { return "StorageLocationID"; } }
         protected override string ItemIdColumn { get { return "LocationID"; } }
-        protected override string ItemNameColumn { get { return "Location"; } }
+        protected override string ItemNameColumn { get { return "LocationName"; } }
 
         public static void ReadStorageLocations(CIMSDB db)
         {

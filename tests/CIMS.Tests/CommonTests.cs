@@ -221,9 +221,9 @@ namespace CIMS.Tests
         {
             using (var t = new TestDatabase())
             {
-                t.Db.Execute("INSERT INTO InventoryItems (Barcode, Location, DateIn, ChemicalName, Flags) VALUES ('B1', 'Lab A', '2020-01-01', 'Acetone', '  x')");
+                t.Db.Execute("INSERT INTO InventoryItems (Barcode, LocationName, DateIn, ChemicalName, Flags) VALUES ('B1', 'Lab A', '2020-01-01', 'Acetone', '  x')");
                 InventoryItem item = null;
-                Assert.True(t.Db.RunQuery("SELECT Barcode, Location, Flags FROM InventoryItems", (DbDataReader reader, int row) =>
+                Assert.True(t.Db.RunQuery("SELECT Barcode, LocationName, Flags FROM InventoryItems", (DbDataReader reader, int row) =>
                 {
                     item = new InventoryItem(reader);
                     return false;
