@@ -51,7 +51,8 @@ namespace CIMS
 
 		public void SetCellValue(string addr, char value)
 		{
-			m_current_worksheet.Cell(addr).Value = value;
+			// Written as text: a char would be stored as its character code.
+			m_current_worksheet.Cell(addr).Value = value.ToString();
 		}
 
 		public void SetCellValue(string addr, double value)

@@ -30,9 +30,8 @@ public class Sheet
 
     public int RowCount
     {
-        // One less than the number of rows spanned, because LastRowNum is inclusive: rows 0..9
-        // give 9.
-        get { return NPOISheet.LastRowNum - NPOISheet.FirstRowNum; }
+        // The number of rows spanned; LastRowNum is inclusive, so rows 0..9 give 10.
+        get { return NPOISheet.LastRowNum - NPOISheet.FirstRowNum + 1; }
     }
 
 	public string Name
@@ -74,9 +73,8 @@ public class Sheet
 			var row_number = LastRowNumber;
 			if (m_last_column_number == 0)
 			{
-				// Starts at row 0 and stops before RowCount, so the last row is not scanned: rows
-				// 0..9 check rows 0..8 only.
-				for (int i = 0; i < RowCount; ++i)
+				// Scans every row from the first to the last, inclusive.
+				for (int i = FirstRowNumber; i <= LastRowNumber; ++i)
 				{
 					var row_obj = NPOISheet.GetRow(i);
 					if (row_obj != null && row_obj.LastCellNum > m_last_column_number)
