@@ -646,7 +646,7 @@ namespace CIMS
         private void ReadLogins()
         {
             Login.ReadLogins(this.m_db);
-            Owner.ReadOwners(this.m_db);
+            Common.Owner.ReadOwners(this.m_db);
             m_logins.Clear();
             m_owners.Clear();
             m_login_collection.Clear();
@@ -654,7 +654,7 @@ namespace CIMS
             Login.All().ForEach(x => m_logins.Add(x));
             Login.All().ForEach(x => m_login_collection.Add(x));
 
-            Owner.All().ForEach(x => m_owners.Add(x));
+            Common.Owner.All().ForEach(x => m_owners.Add(x));
         }
 
         private void ReadInventory()
@@ -1022,7 +1022,7 @@ namespace CIMS
             combo_box.Items.Clear();
             AddComboItem(combo_box, "Any", "any");
             AddComboItem(combo_box, "None", "none");
-            foreach (var owner in Owner.All().OrderBy(x => x.Name))
+            foreach (var owner in Common.Owner.All().OrderBy(x => x.Name))
             {
                 AddComboItem(combo_box, owner.Name, owner.Name);
             }
@@ -1080,14 +1080,14 @@ namespace CIMS
             var logins = m_db.FetchLogins();
             foreach (var login in logins.OrderBy(x => x.LoginName))
             {
-                AddComboItem(m_report_user_combo, login.LoginName, login.LoginName);
+                AddComboItem(m_report_user_combo, login.Name, login.Name);
             }
             this.m_report_user_combo.SelectedIndex = 0;
         }
 
         private void InitializeOwnerComboBoxes()
         {
-            Owner.ReadOwners(this.m_db);
+            Common.Owner.ReadOwners(this.m_db);
             InitializeOwnerCombo(m_report_owner_combo);
         }
 
@@ -1426,7 +1426,7 @@ namespace CIMS
                     // name in place.
                     if (item.OwnerID > 0)
                     {
-                        item.Owner = Owner.FindById(item.OwnerID).Name;
+                        item.Owner = Common.Owner.FindById(item.OwnerID).Name;
                     }
                     if (item.LocationID > 0)
                     {
@@ -2548,12 +2548,12 @@ namespace CIMS
                 var name = dlg.OwnerName;
 
                 // Names already present are refused, so owner names stay unique.
-                if (null == Owner.FindByName(name))
+                if (null == Common.Owner.FindByName(name))
                 {
-                    Owner.Add(name, this.m_db);
+                    Common.Owner.Add(name, this.m_db);
                     m_db.LogActivity("Owner \"{0}\" added", name);
                     m_owners.Clear();
-                    Owner.All().ForEach(x => m_owners.Add(x));
+                    Common.Owner.All().ForEach(x => m_owners.Add(x));
                 }
                 else
                 {
@@ -2667,7 +2667,7 @@ namespace CIMS
         private void OnBackupDatabase(object sender, RoutedEventArgs e)
         {
             // Ask user for a short description of this backup.
-            var dlg = new AskDialog("Database Backup", "Description", defalt:"User selected backup");
+            var dlg = new AskDialog("Database Backup", "Description", default_value:"User selected backup");
             if(true == dlg.ShowDialog())
             {
                 BackUpDatabase(true, dlg.Response, true);
