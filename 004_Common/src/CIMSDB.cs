@@ -153,6 +153,7 @@ namespace Common
         /// <param name="sql">The query</param>
         /// <param name="column">The column to read</param>
         /// <param name="default_value">Returned when there is no row or the value is null</param>
+        /// <param name="parameters">Values for the :name placeholders in the query</param>
         public string ReadScalar(string sql, string column, string default_value, List<QueryParameter> parameters = null)
         {
             string value = default_value;
@@ -434,6 +435,9 @@ namespace Common
             return Execute(sql, parameters) == 1 ? (int)this.m_connection.LastInsertRowId : 0;
         }
 
+        /// <summary>
+        /// Tells whether a query with parameters returns any row
+        /// </summary>
         internal bool HasRows(string sql, List<QueryParameter> parameters)
         {
             bool exists = false;
