@@ -94,10 +94,9 @@ namespace ImportLib
                 for (int row_number = header.Address().Row + 1; row_number <= sheet.LastRowNumber; ++row_number)
                 {
                     var row = sheet.RowAt(row_number);
-                    if (row == null || string.IsNullOrEmpty(Text(row, "Barcode")))
+                    string barcode = row == null ? null : Text(row, "Barcode");
+                    if (string.IsNullOrEmpty(barcode))
                         continue;
-
-                    string barcode = Text(row, "Barcode");
 
                     if (InventoryItem.FindByBarcode(barcode, this.m_db) != null)
                     {
