@@ -173,7 +173,7 @@ namespace Common
             this.State = other.State;
             this.MSDS = other.MSDS;
             this.Notes = other.Notes;
-            ParseFlagString(other.RebuildFlagString());
+            ParseFlagString(other.FlagString());
         }
 
         /// <summary>
@@ -182,8 +182,7 @@ namespace Common
         /// <returns>The new Flags</returns>
         public string RebuildFlagString()
         {
-            this.Flags = new string(new[] { this.CWC, this.Theft, this.OtherSecurity, this.Carcinogen, this.HealthHazard, this.Irritant,
-                this.AcuteToxicity, this.Corrosive, this.Explosive, this.Flamable, this.Oxidizer, this.CompressedGas, this.OtherHazard });
+            this.Flags = FlagString();
             return this.Flags;
         }
 
@@ -262,6 +261,15 @@ namespace Common
         public static InventoryItem FindByBarcode(string barcode, CIMSDB db)
         {
             return db.FindByBarcode(barcode);
+        }
+
+        /// <summary>
+        /// The flag characters, in the order of the inventory grid's columns
+        /// </summary>
+        private string FlagString()
+        {
+            return new string(new[] { this.CWC, this.Theft, this.OtherSecurity, this.Carcinogen, this.HealthHazard, this.Irritant,
+                this.AcuteToxicity, this.Corrosive, this.Explosive, this.Flamable, this.Oxidizer, this.CompressedGas, this.OtherHazard });
         }
 
         private T Edit<T>(T value)
