@@ -67,7 +67,7 @@ namespace ImportLib
             using (workbook)
             {
                 var sheet = workbook.CurrentSheet;
-                var header = sheet == null ? null : sheet.Find(x => x.FormattedValue().Trim() == "Barcode", null, null);
+                var header = sheet == null ? null : sheet.Find(x => x.FormattedValue().Trim() == "Barcode");
                 if (header == null)
                 {
                     throw new Exception(string.Format("The spreadsheet \"{0}\" has no column named \"Barcode\".", this.FromFile));

@@ -68,9 +68,9 @@ namespace Common
         }
 
         /// <summary>
-        /// Opens the database file, which must exist
+        /// Opens the database file, which must exist, and reads its schema
         /// </summary>
-        /// <returns>false, with LastError set, when the file cannot be opened</returns>
+        /// <returns>false, with LastError set, when the file cannot be opened or is not a database</returns>
         public bool Connect()
         {
             Disconnect();
@@ -78,6 +78,11 @@ namespace Common
             try
             {
                 connection.Open();
+                // SQLite reads the file only at the first statement.
+                using (var command = new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master", connection))
+                {
+                    command.ExecuteScalar();
+                }
                 this.m_connection = connection;
                 return true;
             }

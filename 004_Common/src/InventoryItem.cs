@@ -60,31 +60,31 @@ namespace Common
         public char Theft { get; set; }
         public char Carcinogen { get; set; }
 
-        // Setting any of the following marks the item EDITED.
-        public string Barcode { get { return m_barcode; } set { m_barcode = Edit(value); } }
-        public string Location { get { return m_location; } set { m_location = Edit(value); } }
-        public string Owner { get { return m_owner; } set { m_owner = Edit(value); } }
-        public string StorageGroupName { get { return m_storage_group_name; } set { m_storage_group_name = Edit(value); } }
-        public string DateIn { get { return m_date_in; } set { m_date_in = Edit(value); } }
-        public string ExpirationDate { get { return m_expiration_date; } set { m_expiration_date = Edit(value); } }
-        public string ChemicalName { get { return m_chemical_name; } set { m_chemical_name = Edit(value); } }
-        public string CASNumber { get { return m_cas_number; } set { m_cas_number = Edit(value); } }
-        public double? ContainerSize { get { return m_container_size; } set { m_container_size = Edit(value); } }
-        public double? RemainingQuantity { get { return m_remaining_quantity; } set { m_remaining_quantity = Edit(value); } }
-        public string Units { get { return m_units; } set { m_units = Edit(value); } }
-        public string State { get { return m_state; } set { m_state = Edit(value); } }
-        public string MSDS { get { return m_msds; } set { m_msds = Edit(value); } }
-        public string Notes { get { return m_notes; } set { m_notes = Edit(value); } }
-        public char OtherSecurity { get { return m_other_security; } set { m_other_security = Edit(value); } }
-        public char HealthHazard { get { return m_health_hazard; } set { m_health_hazard = Edit(value); } }
-        public char Irritant { get { return m_irritant; } set { m_irritant = Edit(value); } }
-        public char AcuteToxicity { get { return m_acute_toxicity; } set { m_acute_toxicity = Edit(value); } }
-        public char Corrosive { get { return m_corrosive; } set { m_corrosive = Edit(value); } }
-        public char Explosive { get { return m_explosive; } set { m_explosive = Edit(value); } }
-        public char Flamable { get { return m_flamable; } set { m_flamable = Edit(value); } }
-        public char Oxidizer { get { return m_oxidizer; } set { m_oxidizer = Edit(value); } }
-        public char CompressedGas { get { return m_compressed_gas; } set { m_compressed_gas = Edit(value); } }
-        public char OtherHazard { get { return m_other_hazard; } set { m_other_hazard = Edit(value); } }
+        // Setting any of the following to another value marks the item EDITED.
+        public string Barcode { get { return m_barcode; } set { m_barcode = Edit(m_barcode, value); } }
+        public string Location { get { return m_location; } set { m_location = Edit(m_location, value); } }
+        public string Owner { get { return m_owner; } set { m_owner = Edit(m_owner, value); } }
+        public string StorageGroupName { get { return m_storage_group_name; } set { m_storage_group_name = Edit(m_storage_group_name, value); } }
+        public string DateIn { get { return m_date_in; } set { m_date_in = Edit(m_date_in, value); } }
+        public string ExpirationDate { get { return m_expiration_date; } set { m_expiration_date = Edit(m_expiration_date, value); } }
+        public string ChemicalName { get { return m_chemical_name; } set { m_chemical_name = Edit(m_chemical_name, value); } }
+        public string CASNumber { get { return m_cas_number; } set { m_cas_number = Edit(m_cas_number, value); } }
+        public double? ContainerSize { get { return m_container_size; } set { m_container_size = Edit(m_container_size, value); } }
+        public double? RemainingQuantity { get { return m_remaining_quantity; } set { m_remaining_quantity = Edit(m_remaining_quantity, value); } }
+        public string Units { get { return m_units; } set { m_units = Edit(m_units, value); } }
+        public string State { get { return m_state; } set { m_state = Edit(m_state, value); } }
+        public string MSDS { get { return m_msds; } set { m_msds = Edit(m_msds, value); } }
+        public string Notes { get { return m_notes; } set { m_notes = Edit(m_notes, value); } }
+        public char OtherSecurity { get { return m_other_security; } set { m_other_security = Edit(m_other_security, value); } }
+        public char HealthHazard { get { return m_health_hazard; } set { m_health_hazard = Edit(m_health_hazard, value); } }
+        public char Irritant { get { return m_irritant; } set { m_irritant = Edit(m_irritant, value); } }
+        public char AcuteToxicity { get { return m_acute_toxicity; } set { m_acute_toxicity = Edit(m_acute_toxicity, value); } }
+        public char Corrosive { get { return m_corrosive; } set { m_corrosive = Edit(m_corrosive, value); } }
+        public char Explosive { get { return m_explosive; } set { m_explosive = Edit(m_explosive, value); } }
+        public char Flamable { get { return m_flamable; } set { m_flamable = Edit(m_flamable, value); } }
+        public char Oxidizer { get { return m_oxidizer; } set { m_oxidizer = Edit(m_oxidizer, value); } }
+        public char CompressedGas { get { return m_compressed_gas; } set { m_compressed_gas = Edit(m_compressed_gas, value); } }
+        public char OtherHazard { get { return m_other_hazard; } set { m_other_hazard = Edit(m_other_hazard, value); } }
 
         /// <summary>
         /// True while a change, EDITED or NEW, is not saved
@@ -187,15 +187,18 @@ namespace Common
         }
 
         /// <summary>
-        /// Takes CWC, Theft and Carcinogen from the CAS data of the item's CAS number; an unknown
-        /// CAS number clears them
+        /// Takes CWC, Theft and Carcinogen from the CAS data of the item's CAS number; for an
+        /// unknown CAS number they stay as the item's Flags hold them
         /// </summary>
         public void UpdateFlagValues()
         {
             var cas_data = CASData.Find(this.CASNumber);
-            this.CWC = cas_data == null ? ' ' : cas_data.CWCFlag;
-            this.Theft = cas_data == null ? ' ' : cas_data.TheftFlag;
-            this.Carcinogen = cas_data == null ? ' ' : cas_data.CarcinogenFlag;
+            if (cas_data != null)
+            {
+                this.CWC = cas_data.CWCFlag;
+                this.Theft = cas_data.TheftFlag;
+                this.Carcinogen = cas_data.CarcinogenFlag;
+            }
         }
 
         /// <summary>
@@ -272,9 +275,12 @@ namespace Common
                 this.AcuteToxicity, this.Corrosive, this.Explosive, this.Flamable, this.Oxidizer, this.CompressedGas, this.OtherHazard });
         }
 
-        private T Edit<T>(T value)
+        private T Edit<T>(T old_value, T value)
         {
-            this.ChangeStatus = EChangeStatus.EDITED;
+            if (!EqualityComparer<T>.Default.Equals(old_value, value))
+            {
+                this.ChangeStatus = EChangeStatus.EDITED;
+            }
             return value;
         }
 

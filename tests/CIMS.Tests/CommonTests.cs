@@ -210,9 +210,18 @@ namespace CIMS.Tests
                 Assert.Equal(new[] { '3', 'x', ' ' }, new[] { item.CWC, item.Theft, item.Carcinogen });
                 Assert.Equal("3x           ", item.RebuildFlagString());
 
-                item.CASNumber = "0-00-0";
-                item.UpdateFlagValues();
-                Assert.Equal(new[] { ' ', ' ', ' ' }, new[] { item.CWC, item.Theft, item.Carcinogen });
+                // An unknown CAS number keeps the flags that the item's Flags hold.
+                StorageLocation.Add("Lab A", t.Db);
+                var stored = t.AddItem("B1", "Lab A");
+                stored.Theft = 'x';
+                stored.UpdateDatabase(t.Db);
+                var read = t.Db.FindByBarcode("B1");
+                read.UpdateFlagValues();
+                Assert.Equal('x', read.Theft);
+
+                // Given its own values again, as the inventory dialog gives them, the item is unchanged.
+                read.InitializeFrom(t.Db.FindByBarcode("B1"));
+                Assert.False(read.IsModified);
             }
         }
 
@@ -263,6 +272,14 @@ namespace CIMS.Tests
             var missing = new CIMSDB("/nonexistent/cms.db");
             Assert.False(missing.Connect());
             Assert.NotNull(missing.LastError);
+
+            string text_file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(text_file, "This text file is not a database, whatever its name says.");
+            var not_a_database = new CIMSDB(text_file);
+            Assert.False(not_a_database.Connect());
+            Assert.Contains("not a database", not_a_database.LastError);
+            Assert.False(not_a_database.IsConnected);
+            System.IO.File.Delete(text_file);
         }
     }
 }

@@ -44,7 +44,9 @@ namespace CIMS.Tests
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
             var exporter = new Exporter(path);
             exporter.CreateWorksheet("Inventory");
-            // The header one row down and one column right of where Export to Excel puts it.
+            // The header one row down and one column right of where Export to Excel puts it, under
+            // a title that stands right of the Barcode column.
+            exporter.SetCellValue(1, 3, "Inventory of the chemistry building");
             var headers = new[] { "Barcode", "Location", "Owner", "Date In", "Chemical Name", "CAS #", "Storage Group", "Container Size", "Irritant", "Notes" };
             for (int column = 0; column < headers.Length; column++)
             {
