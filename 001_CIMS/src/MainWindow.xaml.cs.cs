@@ -754,7 +754,7 @@ namespace CIMS
                 case "manager":
                     DisableTabs("user");
                     m_new_db_menu.IsEnabled = false;
-                    EnableTabs("stockcheck", "inventory", "reports", "settings");
+                    EnableTabs("stockcheck", "inventory", "reports", "import", "settings");
                     break;
                 case "admin":
                     // All tabs are visible
@@ -1359,6 +1359,7 @@ namespace CIMS
             switch (tag)
             {
                 case "quickview":
+                    UpdateLocationCombo(m_search_location_combo, true, false, 0);
                     selected_tab = this.m_quickview_tab;
                     break;
                 case "stockcheck":
@@ -1727,6 +1728,7 @@ namespace CIMS
         {
             this.m_search_location_combo.SelectedIndex = 0;
             this.m_search_chemical_textbox.Text = "";
+            this.m_search_cas_textbox.Clear();
             this.m_quickview_barcode_textbox.Clear();
             this.m_search_result_label.Content = "";
             ShowQuickData(new InventoryItem());
@@ -1799,7 +1801,7 @@ namespace CIMS
 
         private void SetUpReportTab()
         {
-            UpdateLocationCombo(m_report_location_combo, true, false, 0);
+            UpdateLocationCombo(m_report_location_combo, true, true, 0);
             UpdateUserCombo(m_report_user_combo, true, false, 0);
             UpdateOwnerCombo(m_report_owner_combo);
             OnRunReport(this, null);
@@ -2920,7 +2922,7 @@ namespace CIMS
 
         private void OnShowQuickviewSDS(object sender, MouseButtonEventArgs e)
         {
-            var filename = m_quickview_msds.Content.ToString().Trim();
+            var filename = Convert.ToString(m_quickview_msds.Content).Trim();
             if (!string.IsNullOrEmpty(filename))
             {
                 ShowSDSFile(filename);

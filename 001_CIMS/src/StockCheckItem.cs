@@ -69,13 +69,14 @@ namespace CIMS {
 
         /// <summary>
         /// An orphan has no inventory record, so it is shown with an empty chemical name, its
-        /// expected location and status 2.
+        /// expected location as both location and found-at location, and status 2.
         /// </summary>
         public StockCheckItem( OrphanInventoryItem orphan ) {
             m_inventory_item = new InventoryItem {
                 Barcode = orphan.Barcode,
                 ChemicalName = "",
                 Location = orphan.ExpectedLocation,
+                StockCheckLocation = orphan.ExpectedLocation,
                 InventoryStatus = 2
             };
         }
