@@ -38,9 +38,16 @@ namespace NPOIPlus {
     /// </summary>
     /// <param name="filename">開く対象のフルパス名です。</param>
     public ExcelWorkbook(string filename) {
-      // The stream stays open for the object's lifetime and is released only in Dispose.
+      // The stream stays open for the object's lifetime and is released in Dispose, or at once
+      // when the file is not a workbook.
       m_filestream = File.OpenRead(filename);
-      this.Workbook = WorkbookFactory.Create(m_filestream);
+      try {
+        this.Workbook = WorkbookFactory.Create(m_filestream);
+      }
+      catch {
+        m_filestream.Dispose();
+        throw;
+      }
       this.Evaluator = WorkbookFactory.CreateFormulaEvaluator(this.Workbook);
       // Makes the first sheet current; with no sheets this returns null and CurrentSheet stays
       // null.

@@ -48,7 +48,8 @@ public class Sheet
 	}
 
 	/// <summary>
-	/// Throws when the first row index has no row object, since RowAt then returns null.
+	/// The first row and the leftmost column of any row. Throws when the first row index has no
+	/// row object, since RowAt then returns null.
 	/// </summary>
 	public CellAddress LeftCorner
 	{
@@ -57,6 +58,12 @@ public class Sheet
 			var row_number = FirstRowNumber;
 			var row_obj = RowAt(row_number);
 			var col_number = row_obj.FirstColumnNumber;
+			for (int i = FirstRowNumber; i <= LastRowNumber; ++i)
+			{
+				var npoi_row = NPOISheet.GetRow(i);
+				if (npoi_row != null && npoi_row.FirstCellNum >= 0 && npoi_row.FirstCellNum < col_number)
+					col_number = npoi_row.FirstCellNum;
+			}
 			return new CellAddress(row_number, col_number);
 		}
 	}

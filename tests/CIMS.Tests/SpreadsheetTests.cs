@@ -117,13 +117,14 @@ namespace CIMS.Tests
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
             var npoi_workbook = new XSSFWorkbook();
             var npoi_sheet = npoi_workbook.CreateSheet("Inventory");
-            npoi_sheet.CreateRow(0).CreateCell(0).SetCellValue(2);
-            npoi_sheet.GetRow(0).CreateCell(1).SetCellFormula("A1*2");
+            npoi_sheet.CreateRow(0).CreateCell(1).SetCellValue(2);
+            npoi_sheet.GetRow(0).CreateCell(2).SetCellFormula("B1*2");
             var date_cell = npoi_sheet.CreateRow(1).CreateCell(0);
             date_cell.SetCellValue(new DateTime(2026, 3, 4));
             date_cell.CellStyle = npoi_workbook.CreateCellStyle();
             date_cell.CellStyle.DataFormat = npoi_workbook.CreateDataFormat().GetFormat("yyyy-mm-dd");
-            npoi_sheet.CreateRow(2).CreateCell(5).SetCellValue("last");
+            npoi_sheet.CreateRow(2).CreateCell(4).SetCellValue("next to last");
+            npoi_sheet.GetRow(2).CreateCell(5).SetCellValue("last");
             using (var stream = File.Create(path))
             {
                 npoi_workbook.Write(stream);
@@ -136,13 +137,14 @@ namespace CIMS.Tests
                 var found = sheet.Find(x => x.ToString() == "last", null, null);
                 Assert.Equal(2, found.Address().Row);
                 Assert.Equal(5, found.Address().Column);
+                Assert.Equal(0, sheet.Find(x => x.DateValue() != null, null, null).Address().Column);
 
-                var formula = sheet.CellAt(0, 1);
+                var formula = sheet.CellAt(0, 2);
                 Assert.True(formula.IsFormula);
                 Assert.Equal("4", formula.FormattedValue());
                 Assert.Equal(4, formula.NumericValue());
                 Assert.Equal(new DateTime(2026, 3, 4), sheet.CellAt(1, 0).DateValue());
-                Assert.Null(sheet.CellAt(0, 0).DateValue());
+                Assert.Null(sheet.CellAt(0, 1).DateValue());
             }
             File.Delete(path);
         }
