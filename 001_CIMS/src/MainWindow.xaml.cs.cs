@@ -1463,6 +1463,7 @@ namespace CIMS
         /// The database is disconnected before copying so the file is not copied while in use.
         /// reconnect is false when the caller is about to delete or replace the file.
         /// </summary>
+        /// <returns>The backup's path, or null when the backup failed</returns>
         private string BackUpDatabase(bool show_completion_message, string description, bool reconnect)
         {
             string backup_path = this.m_backup_path;
@@ -1477,7 +1478,7 @@ namespace CIMS
 
             // The file name gets a timestamp, for example cms.db at 2:05:09 PM on the 3rd of the
             // 7th month gives cms20XX0703_140509.db, with a matching .txt note. Two backups in the
-            // same second would collide and the copy would throw.
+            // same second would collide, so the copy throws and null is returned.
             string datetime_prefix = $"{DateTime.Now:yyyyMMdd_HHmmss}";
             var save_path = $@"{backup_path}\{backup_file}{datetime_prefix}{extension}";
             var note_path = $@"{backup_path}\{backup_file}{datetime_prefix}{".txt"}";
@@ -1499,6 +1500,7 @@ namespace CIMS
             catch (Exception ex)
             {
                 ShowExceptionMessage("Backup Error", ex);
+                save_path = null;
             }
 
             if (reconnect)
@@ -1553,8 +1555,13 @@ namespace CIMS
 
             try
             {
-                // Backup to event that we need the changes we've made since the backup.
-                BackUpDatabase(false, "Automatic backup prior to restore", false);
+                // Backup to event that we need the changes we've made since the backup. Without a
+                // backup the live file is kept and opened again.
+                if (BackUpDatabase(false, "Automatic backup prior to restore", false) == null)
+                {
+                    OpenDatabaseAndInitialize(false);
+                    return;
+                }
 
                 File.Delete(this.m_database_file);
                 File.Copy(path, this.m_database_file);
@@ -2509,8 +2516,6 @@ namespace CIMS
 
                 if (true == dlg.ShowDialog())
                 {
-                    selected_login.Name = dlg.OwnerName;
-                    selected_login.LoginName = dlg.Login;
                     // An admin may not change their own role. Without this rule, the last admin
                     // could demote themselves.
                     if (selected_login.LoginName == this.m_current_login.LoginName &&
@@ -2523,6 +2528,8 @@ namespace CIMS
                         return;
                     }
 
+                    selected_login.Name = dlg.OwnerName;
+                    selected_login.LoginName = dlg.Login;
                     selected_login.Role = dlg.Role;
                     // A blank password in the dialog keeps the existing hash. Otherwise the new
                     // password is hashed before it is stored.
@@ -2619,8 +2626,13 @@ namespace CIMS
                 if (File.Exists(filename))
                 {
                     // A backup is always taken before importing, and its file name is shown
-                    // afterwards so the import can be undone with Restore.
+                    // afterwards so the import can be undone with Restore. Without a backup
+                    // nothing is imported.
                     this.m_import_backup_filename = BackUpDatabase(false, "Automatic backup prior to import", true);
+                    if (this.m_import_backup_filename == null)
+                    {
+                        return;
+                    }
                     this.m_import_backup_time = DateTime.Now;
                     // The extension alone chooses the importer. Anything that is not .db is
                     // treated as a spreadsheet.
@@ -2696,7 +2708,9 @@ namespace CIMS
                         // The restore is allowed only if the current login name is also an admin
                         // in the backup. Otherwise the restored database could lock this user out.
                         // Single quotes are doubled for the SQL literal.
-                        if (!backup_file_db.RowExists("SELECT * FROM Logins where LoginName = '{0}' and Role = 'admin'", m_current_login.LoginName.Replace("'", "''")))
+                        bool is_admin = backup_file_db.RowExists("SELECT * FROM Logins where LoginName = '{0}' and Role = 'admin'", m_current_login.LoginName.Replace("'", "''"));
+                        backup_file_db.Disconnect();
+                        if (!is_admin)
                         {
                             ShowErrorMessage("Restore Database Error", "You must be an administrator in the database you are restoring from.");
                             return;
@@ -3027,10 +3041,15 @@ namespace CIMS
                     ClearAllTabData();
                     SelectTab("quickview");
 
-                    // The existing database is backed up before it is deleted. After deletion,
+                    // The existing database is backed up before it is deleted; without a backup it
+                    // is kept and opened again. After deletion,
                     // InitializeApplication recreates the file from template.db and runs
                     // first-user setup because no logins remain.
-                    BackUpDatabase(false, "Prior to New Database operation", false);
+                    if (BackUpDatabase(false, "Prior to New Database operation", false) == null)
+                    {
+                        OpenDatabaseAndInitialize(false);
+                        return;
+                    }
                     try
                     {
                         // The next function will delete the database and initialize a new one.

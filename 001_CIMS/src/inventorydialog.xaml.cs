@@ -40,6 +40,7 @@ namespace CIMS
       m_db = db;
       m_can_modify = can_modify;
       m_inventory_item = item;
+      m_cas_item.InitializeFrom(item);
       m_owners = owners;
       m_storage_locations = locations;
       m_storage_groups = groups;
@@ -133,12 +134,12 @@ namespace CIMS
     {
       get
       {
-        return m_inventory_item.CASNumber;
+        return m_cas_item.CASNumber;
       }
 
       set
       {
-        m_inventory_item.CASNumber = value;
+        m_cas_item.CASNumber = value;
       }
     }
 
@@ -150,7 +151,7 @@ namespace CIMS
     {
       get
       {
-        return m_inventory_item.CWC.ToString();
+        return m_cas_item.CWC.ToString();
       }
 
       set
@@ -166,12 +167,12 @@ namespace CIMS
     {
       get
       {
-        return IsChecked(m_inventory_item.Theft);
+        return IsChecked(m_cas_item.Theft);
       }
 
       set
       {
-        m_inventory_item.Theft = (value ? 'x' : ' ');
+        m_cas_item.Theft = (value ? 'x' : ' ');
       }
     }
 
@@ -179,12 +180,12 @@ namespace CIMS
     {
       get
       {
-        return IsChecked(m_inventory_item.Carcinogen);
+        return IsChecked(m_cas_item.Carcinogen);
       }
 
       set
       {
-        m_inventory_item.Carcinogen = (value ? 'x' : ' ');
+        m_cas_item.Carcinogen = (value ? 'x' : ' ');
       }
     }
 
@@ -327,6 +328,10 @@ namespace CIMS
         m_inventory_item.Oxidizer = GetFlag(m_oxidizer);
         m_inventory_item.CompressedGas = GetFlag(m_compressed_gas);
         m_inventory_item.OtherHazard = GetFlag(m_other_physical_hazard);
+        m_inventory_item.CASNumber = m_cas_item.CASNumber;
+        m_inventory_item.CWC = m_cas_item.CWC;
+        m_inventory_item.Theft = m_cas_item.Theft;
+        m_inventory_item.Carcinogen = m_cas_item.Carcinogen;
         // This must follow every GetFlag assignment so the rebuilt string sees the final values.
         m_inventory_item.RebuildFlagString();
 
@@ -342,15 +347,15 @@ namespace CIMS
 
     private void OnCASTextChanged(object sender, TextChangedEventArgs e)
     {
-      // The CAS number goes straight into the item on every keystroke, not at save time.
-      // OnSaveChanges never copies it.
-      m_inventory_item.CASNumber = m_cas_number.Text.Trim();
-      m_inventory_item.UpdateFlagValues();
+      // The CAS number goes into the dialog's copy on every keystroke. OnSaveChanges copies it
+      // and its flags into the item, so a cancelled edit leaves the item as it was.
+      m_cas_item.CASNumber = m_cas_number.Text.Trim();
+      m_cas_item.UpdateFlagValues();
       Trace.WriteLine(string.Format("CAS={0} CWC={1}  Theft={2}  Carcinogen={3}",
-                                    m_inventory_item.CASNumber,
-                                    m_inventory_item.CWC,
-                                    m_inventory_item.Theft,
-                                    m_inventory_item.Carcinogen));
+                                    m_cas_item.CASNumber,
+                                    m_cas_item.CWC,
+                                    m_cas_item.Theft,
+                                    m_cas_item.Carcinogen));
       // Notifies the bindings so the CWC box and the Theft and Carcinogen boxes re-read the values
       // UpdateFlagValues just derived from the CAS number. These flags have no setter path from
       // the dialog.
@@ -415,6 +420,8 @@ namespace CIMS
     }
 
     private InventoryItem m_inventory_item;
+    // The CAS number being edited and the flags it gives, kept apart from the item until saved.
+    private InventoryItem m_cas_item = new InventoryItem();
     private ObservableCollection<Owner> m_owners;
     private ObservableCollection<StorageLocation> m_storage_locations;
     private ObservableCollection<StorageGroup> m_storage_groups;
